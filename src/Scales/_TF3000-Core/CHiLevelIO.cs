@@ -447,7 +447,7 @@ namespace HiLevelIO
 			while(i < arrSz)
 			{
 
-				if((i+3) < arrSz)
+				if((i+2) < arrSz)
 				{
 					if( ((byte)arr[i] == ((byte)arr[i+1]) && ((byte)arr[i+1] == (byte)arr[i+2])))
 					{
@@ -455,7 +455,7 @@ namespace HiLevelIO
 						compArr.AddRange(arr.GetRange(i, 3));
 						count = 0;
 						i += 3;
-						while(curByte == ((byte)arr[i]))
+						while(i < arrSz && curByte == ((byte)arr[i]))
 						{
 							count++;
 							i++;
