@@ -67,6 +67,7 @@ public class PortTests
 			comm.Write(new byte[]{0x10, 0x20, 0x30});
 			Assert.Equal(new byte[]{0x10, 0x20, 0x30}, comm.Read());
 			comm.CloseComm();
+			Assert.Contains("COM port not open", Assert.Throws<Exception>(() => comm.Write(new byte[]{0x10})).Message);
 		}
 	}
 }

@@ -218,6 +218,7 @@ namespace CommClass
 				{
 					throw new Exception(" : TCommClass.CloseComm exception - " + e.Message + " : ");
 				}
+				hComm = INVALID_HANDLE_VALUE;
 				Opened = false;
 			}//if
 		}//CloseComm()
