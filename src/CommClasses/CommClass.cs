@@ -154,7 +154,7 @@ namespace CommClass
 
 			string fileName_ = @"\\.\" + sPortNum;
 
-			hComm = CreateFile(fileName_, 0x80000000|0x40000000, 0, 0, 3, 0, 0);
+			hComm = CreateFile(fileName_, GENERIC_READ|GENERIC_WRITE, 0, 0, OPEN_EXISTING, 0, 0);
 
 			if (hComm == INVALID_HANDLE_VALUE)
 				throw new System.ApplicationException(" : TCommClass->Open - Comm Port Can Not Be Opened : ");
@@ -183,7 +183,7 @@ namespace CommClass
 			} 
    
 			dcb_.flags |= 1;  
-			if (parity != (byte)0)
+			if (parity != 0)
 				dcb_.flags |= 2;      
 			dcb_.Parity = parity;
 			
@@ -382,7 +382,7 @@ namespace CommClass
 	
 			try
 			{
-				hComm = CreateFile(fileName_, 0x80000000|0x40000000, 0, 0, 3, 0, 0);
+				hComm = CreateFile(fileName_, GENERIC_READ|GENERIC_WRITE, 0, 0, OPEN_EXISTING, 0, 0);
 				if (hComm == INVALID_HANDLE_VALUE)
 					return false;
 				else
