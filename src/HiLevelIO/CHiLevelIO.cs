@@ -257,8 +257,7 @@ namespace HiLevelIO
 					else
 					{
 						// выделить ядро ответа
-						int smp8 = 8;
-						this.atsArr = new byte[this.ioClass.inArray.Length - smp8];
+						this.atsArr = new byte[this.ioClass.inArray.Length - 8];
 						Array.Copy(ioClass.inArray, 6,  atsArr, 0, atsArr.Length);
 
 						this.atsArr = TMNP5.DeCompress(this.atsArr);
@@ -267,8 +266,7 @@ namespace HiLevelIO
 				else	// иначе пришел ответ
 				{
 					// выделить ядро ответа
-					int smp8 = 8;
-					this.atsArr = new byte[this.ioClass.inArray.Length - smp8];
+					this.atsArr = new byte[this.ioClass.inArray.Length - 8];
 					Array.Copy(ioClass.inArray, 6,  atsArr, 0, atsArr.Length);
 
 					this.atsArr = TMNP5.DeCompress(this.atsArr);
@@ -405,9 +403,7 @@ namespace HiLevelIO
 					// что то полезное есть в ответке
 
 					// выделить ядро ответа
-					int arrLen = 4;
-
-					this.atsArr = new byte[this.ioClass.inArray.Length - arrLen - 2 - 2];
+					this.atsArr = new byte[this.ioClass.inArray.Length - command.Length - 2 - 2];
 					Array.Copy(ioClass.inArray, 6,  atsArr, 0, atsArr.Length);
 
 					atsArr = TMNP5.DeCompress(atsArr);
@@ -830,7 +826,7 @@ namespace HiLevelIO
 			}
 			catch(Exception ex)
 			{
-				throw new Exception(" : Function TIOClass.Read() - reading first " + 6.ToString() + " bytes - " + ex.Message + " : ");
+				throw new Exception(" : Function TIOClass.Read() - reading first 6 bytes - " + ex.Message + " : ");
 			}
 
 			int lenAll = TOtherFunc.GetWord(ar[ar.Count - 2], ar[ar.Count - 1]);
@@ -843,7 +839,7 @@ namespace HiLevelIO
 			}
 			catch(Exception ex)
 			{
-				string s = BitConverter.ToString(ar.GetRange()).ToString();
+				string s = BitConverter.ToString(ar.GetRange());
 				throw new Exception(" : Function TIOClass.Read(). First 6 bytes - " + s + "  reading final " + (lenAll + 2).ToString() + " bytes - " + ex.Message + " : ");
 			}
 
@@ -972,8 +968,8 @@ namespace HiLevelIO
 		{
 			try
 			{
-				byte bLen = syncComm.GetByte(500);  // длина
-				byte bCrc = syncComm.GetByte(500);
+				syncComm.GetByte(500);  // длина
+				syncComm.GetByte(500);
 			}
 			catch
 			{
