@@ -8,7 +8,7 @@ namespace HiLevelIO
 {
 	public class CHiLevelIO
 	{
-		private enum E_Err_Recipient
+		private enum E_Err_Receipt
 		{
 			Packet_Trashed,
 			CRC_Err,
@@ -159,19 +159,19 @@ namespace HiLevelIO
 			byte b = arr_[6];
 			if(b == 0x80)
 			{
-				strings.Add(E_Err_Recipient.Busy.ToString());
+				strings.Add(E_Err_Receipt.Busy.ToString());
 				return strings;	// больше битов нах не нужно смотреть
 			}
 
 
 			if(TOtherFunc.CheckBit(b, 0))
-				strings.Add(E_Err_Recipient.Packet_Trashed.ToString());
+				strings.Add(E_Err_Receipt.Packet_Trashed.ToString());
 			else if(TOtherFunc.CheckBit(b, 1))
-				strings.Add(E_Err_Recipient.CRC_Err.ToString());
+				strings.Add(E_Err_Receipt.CRC_Err.ToString());
 			else if(TOtherFunc.CheckBit(b, 2))
-				strings.Add(E_Err_Recipient.Incorrect_Command.ToString());
+				strings.Add(E_Err_Receipt.Incorrect_Command.ToString());
 			else
-				strings.Add(E_Err_Recipient.UNKNOWN_ERROR + " код - " + b.ToString());
+				strings.Add(E_Err_Receipt.UNKNOWN_ERROR + " код - " + b.ToString());
 
 			return strings;
 		}
